@@ -343,14 +343,14 @@ namespace OpenNIWrapper
             }
         }
 
-        /// <summary>Closes the file, so its size is final.</summary>
+        /// <summary>Closes the file, so its size is final. Again on a destroyed recorder does nothing.</summary>
         public void Destroy()
         {
             Stop();
             streams.Clear();
             lock (frame)
             {
-                writer.Dispose();
+                writer?.Dispose();
                 writer = null;
             }
         }
