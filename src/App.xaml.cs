@@ -85,6 +85,8 @@ namespace ScanStudio
 			// Loading runs after older copies have exited, so the list file read here is the one
 			// they last wrote on exit.
 			LoadScans();
+			// Recordings and snapshots are written into the folder of TempPath, so it must exist.
+			Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(TempPath)));
 			OpenNI.Initialize();
 			DispatcherUnhandledException += new DispatcherUnhandledExceptionEventHandler(Current_DispatcherUnhandledException);
 			MainWindow = new Window();

@@ -224,10 +224,8 @@ namespace ScanStudio
         private void CaptureButton_Click(object sender, RoutedEventArgs e)
         {
             DateTime d = new DateTime(2001, 1, 1);
-            // This overwrites startDate, which StopRecording uses for the scan's date and length.
-            // Taking a snapshot during a recording changes both values.
-            startDate = DateTime.Now;
-            long l = startDate.Ticks - d.Ticks;
+            DateTime now = DateTime.Now;
+            long l = now.Ticks - d.Ticks;
             TimeSpan ts = new TimeSpan(l);
             string path = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(App.TempPath)) + @"\" + ts.TotalSeconds.ToString() + ".png";
             // The snapshot holds only the latest displayed color bitmap, which is refreshed on

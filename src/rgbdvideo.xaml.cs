@@ -401,8 +401,14 @@ namespace ScanStudio
                 depthTimestamps.Dequeue();
             }
             depthTimestamps.Enqueue(Ts);
-            // prevTimestamp is reset when recording starts and updated here, but nothing shown
-            // reads it.
+            // While recording, a gap of more than 100,000 us (about three frames at 30 fps) since the
+            // previous depth frame is a frame drop. It is thrown on the UI thread, where
+            // App.Current_DispatcherUnhandledException handles it. prevTimestamp is reset when
+            // recording starts.
+            if (isRecording && prevTimestamp != 0 && Ts - prevTimestamp > 100000)
+            {
+                this.Dispatcher.BeginInvoke(new Action(delegate() { throw new FrameDropException(); }));
+            }
             prevTimestamp = Ts;
             DepthFPS = depthTimestamps.Count;
             cntd++;
