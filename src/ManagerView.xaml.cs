@@ -26,13 +26,16 @@ namespace ScanStudio
                 if (scansView.View.CurrentPosition >= 0)
                 {
                     // Find and delete the file.
-                   Uri filePath = new Uri(((App)Application.Current).Scans[scansView.View.CurrentPosition].Uri);
+                   // The current item, not the position, names the scan: sorting the grid
+                   // reorders the view, not the list.
+                   Scan scan = (Scan)scansView.View.CurrentItem;
+                   Uri filePath = new Uri(scan.Uri);
                    // The file is deleted before the entry is removed, because the path is read
                    // from that entry.
                    System.IO.File.Delete(filePath.LocalPath);
 
                     // Remove the scan in the in memory collection.
-                    ((App)Application.Current).Scans.RemoveAt(scansView.View.CurrentPosition);
+                    ((App)Application.Current).Scans.Remove(scan);
 
                     // Save the scan collection.
                     ((App)Application.Current).SaveScans();

@@ -149,9 +149,9 @@ namespace ScanStudio
                 imageRegistrationDepthToColor = value;
                 if (device != null)
                 {
-                    // Start(null) always reopens the live camera, even if a file was being played.
+                    // The open recording, or the live camera when no Uri is set, is reopened.
                     Stop();
-                    Start(null);
+                    Start(uri == null ? null : uri.LocalPath);
                 }
             }
         }
@@ -168,7 +168,7 @@ namespace ScanStudio
                 if (device != null)
                 {
                     Stop();
-                    Start(null);
+                    Start(uri == null ? null : uri.LocalPath);
                 }
             }
         }
@@ -185,7 +185,7 @@ namespace ScanStudio
                 if (device != null)
                 {
                     Stop();
-                    Start(null);
+                    Start(uri == null ? null : uri.LocalPath);
                 }
             }
         }
@@ -331,6 +331,8 @@ namespace ScanStudio
 
         public void SaveToImage(string filename)
         {
+            // Nothing is saved until the first color frame has been drawn.
+            if (colorBitmap == null) return;
             using (FileStream stream = new FileStream(filename, FileMode.Create))
             {
                 PngBitmapEncoder encoder = new PngBitmapEncoder();
@@ -367,10 +369,11 @@ namespace ScanStudio
             if ((colorRect.Width != colorFrame.Width) || (colorRect.Height != colorFrame.Height))
             {
                 colorRect = new Int32Rect(0, 0, colorFrame.Width, colorFrame.Height);
+                Int32Rect newRect = colorRect;
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render,
                     new Action(delegate()
                     {
-                        colorBitmap = new WriteableBitmap(colorFrame.Width, colorFrame.Height, 96, 96, PixelFormats.Bgr32, null);
+                        colorBitmap = new WriteableBitmap(newRect.Width, newRect.Height, 96, 96, PixelFormats.Bgr32, null);
                         colorImage.Source = colorBitmap;
                     }));
             }
@@ -382,11 +385,15 @@ namespace ScanStudio
                 colorArray = new byte[length];
             }
             colorFrame.GetColorBitmap(colorArray);
+            // The queued write gets its own copy of the pixels and the rect of this frame, as the
+            // camera thread refills colorArray with the next frames.
+            byte[] pixels = (byte[])colorArray.Clone();
+            Int32Rect rect = colorRect;
 
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render,
                 new Action(delegate()
                 {
-                    colorBitmap.WritePixels(colorRect, colorArray, stride, 0);
+                    colorBitmap.WritePixels(rect, pixels, stride, 0);
                 }));
 
 
@@ -421,12 +428,13 @@ namespace ScanStudio
             if ((depthRect.Width != depthFrame.Width) || (depthRect.Height != depthFrame.Height))
             {
                 depthRect = new Int32Rect(0, 0, depthFrame.Width, depthFrame.Height);
+                Int32Rect newRect = depthRect;
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render,
                     new Action(delegate()
                     {
                         // The depth bitmap uses Bgra32 while color uses Bgr32. Both use 4 bytes
                         // per pixel, which matches a stride of width × 4.
-                        depthBitmap = new WriteableBitmap(depthFrame.Width, depthFrame.Height, 96, 96, PixelFormats.Bgra32, null);
+                        depthBitmap = new WriteableBitmap(newRect.Width, newRect.Height, 96, 96, PixelFormats.Bgra32, null);
                         depthImage.Source = depthBitmap;
                     }));
             }
@@ -438,11 +446,13 @@ namespace ScanStudio
                 depthArray = new byte[length];
             }
             depthFrame.GetDepthBitmap(depthArray);
+            byte[] pixels = (byte[])depthArray.Clone();
+            Int32Rect rect = depthRect;
 
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render,
                 new Action(delegate()
                 {
-                    depthBitmap.WritePixels(depthRect, depthArray, stride, 0);
+                    depthBitmap.WritePixels(rect, pixels, stride, 0);
                 }));
 
         }
