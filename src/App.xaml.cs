@@ -16,7 +16,7 @@ namespace ScanStudio
 {
 	public partial class App : Application
 	{
-		public static string TempPath = "C:/data/list.xml";
+		public static string ScanListPath = "C:/data/list.xml";
 		public string DefaultAuthor { get; set; }
 		public ObservableCollection<Scan> Scans { get; set; }
 
@@ -28,7 +28,7 @@ namespace ScanStudio
 			// list instead of failing startup.
 			try
 			{
-				using (var stream = new StreamReader(TempPath))
+				using (var stream = new StreamReader(ScanListPath))
 				{
 					var serializer = new XmlSerializer(typeof(ObservableCollection<Scan>));
 					Scans = (ObservableCollection<Scan>)serializer.Deserialize(stream);
@@ -50,12 +50,12 @@ namespace ScanStudio
 		{
 			
 			// StreamWriter does not create folders, so the directory is made first.
-			string workingDirectory = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(App.TempPath));
+			string workingDirectory = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(App.ScanListPath));
             if (!Directory.Exists(workingDirectory))
             {
 				Directory.CreateDirectory(workingDirectory);
             }
-			using (var writer = new StreamWriter(TempPath))
+			using (var writer = new StreamWriter(ScanListPath))
 			{
 				var serializer = new XmlSerializer(typeof(ObservableCollection<Scan>));
 				
@@ -85,8 +85,8 @@ namespace ScanStudio
 			// Loading runs after older copies have exited, so the list file read here is the one
 			// they last wrote on exit.
 			LoadScans();
-			// Recordings and snapshots are written into the folder of TempPath, so it must exist.
-			Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(TempPath)));
+			// Recordings and snapshots are written into the folder of ScanListPath, so it must exist.
+			Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(ScanListPath)));
 			OpenNI.Initialize();
 			DispatcherUnhandledException += new DispatcherUnhandledExceptionEventHandler(Current_DispatcherUnhandledException);
 			MainWindow = new Window();

@@ -80,14 +80,14 @@ namespace ScanStudio
             ScanDurationPanel.Visibility = Visibility.Visible;
             ScanDurationTextBlock.Text = "00:00:00";
             // The file name is the number of seconds since the start of 2001, so each scan taken
-            // at a different moment gets its own name in the folder that holds App.TempPath.
+            // at a different moment gets its own name in the folder that holds App.ScanListPath.
             DateTime d = new DateTime(2001, 1, 1);
             startDate = DateTime.Now;
             long l = startDate.Ticks - d.Ticks;
             TimeSpan ts = new TimeSpan(l);
             // The number from TotalSeconds is fractional and is formatted with the current
             // culture. That text becomes part of the file name.
-            curfile = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(App.TempPath))+@"\"+ts.TotalSeconds.ToString()+ ".oni";
+            curfile = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(App.ScanListPath))+@"\"+ts.TotalSeconds.ToString()+ ".oni";
             LiveVideo.StartRecord(curfile);
         }
 
@@ -227,7 +227,7 @@ namespace ScanStudio
             DateTime now = DateTime.Now;
             long l = now.Ticks - d.Ticks;
             TimeSpan ts = new TimeSpan(l);
-            string path = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(App.TempPath)) + @"\" + ts.TotalSeconds.ToString() + ".png";
+            string path = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(App.ScanListPath)) + @"\" + ts.TotalSeconds.ToString() + ".png";
             // The snapshot holds only the latest displayed color bitmap, which is refreshed on
             // every fourth color frame.
             LiveVideo.SaveToImage(path);

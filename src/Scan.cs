@@ -3,7 +3,7 @@ using System;
 namespace ScanStudio
 {
     /// <summary>
-    /// One saved scan in the list that App serialises to App.TempPath. The property order is the
+    /// One saved scan in the list that App serialises to App.ScanListPath. The property order is the
     /// order of the manager's columns.
     /// </summary>
     public class Scan
