@@ -46,10 +46,9 @@ namespace ScanStudio
         private void BackButton_Click(Object sender, RoutedEventArgs e)
         {
             // Return to the Recorder control.
-            RecorderView recorderView = new RecorderView();
             // Replacing the window content drops this view; a new RecorderView is built on every
             // click.
-            Application.Current.MainWindow.Content = recorderView;
+            Application.Current.MainWindow.Content = new RecorderView();
         }
     }
 }

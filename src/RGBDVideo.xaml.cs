@@ -199,9 +199,7 @@ namespace ScanStudio
         private static void OnUriChanged(DependencyObject d,
             DependencyPropertyChangedEventArgs e)
         {
-            RGBDVideo camEx = d as RGBDVideo;
-            string newVlue = e.NewValue as string;
-            camEx.Uri = newVlue;
+            (d as RGBDVideo).Uri = e.NewValue as string;
         }
         Device device;
         VideoStream color;

@@ -83,8 +83,7 @@ namespace ScanStudio
             // at a different moment gets its own name in the folder that holds App.ScanListPath.
             DateTime d = new DateTime(2001, 1, 1);
             startDate = DateTime.Now;
-            long l = startDate.Ticks - d.Ticks;
-            TimeSpan ts = new TimeSpan(l);
+            TimeSpan ts = startDate - d;
             // The number from TotalSeconds is fractional and is formatted with the current
             // culture. That text becomes part of the file name.
             curfile = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(App.ScanListPath))+@"\"+ts.TotalSeconds.ToString()+ ".oni";
@@ -112,8 +111,7 @@ namespace ScanStudio
 
                 // Length is the wall-clock time between start and stop, not a length taken from
                 // the frames in the file.
-                long l = System.DateTime.Now.Ticks - startDate.Ticks;
-                TimeSpan ts = new TimeSpan(l);
+                TimeSpan ts = DateTime.Now - startDate;
                 Scan newscan = new Scan();
                 newscan.Author = ((App)App.Current).DefaultAuthor;
                 newscan.DateTaken = startDate;
@@ -224,9 +222,7 @@ namespace ScanStudio
         private void CaptureButton_Click(object sender, RoutedEventArgs e)
         {
             DateTime d = new DateTime(2001, 1, 1);
-            DateTime now = DateTime.Now;
-            long l = now.Ticks - d.Ticks;
-            TimeSpan ts = new TimeSpan(l);
+            TimeSpan ts = DateTime.Now - d;
             string path = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(App.ScanListPath)) + @"\" + ts.TotalSeconds.ToString() + ".png";
             // The snapshot holds only the latest displayed color bitmap, which is refreshed on
             // every fourth color frame.
