@@ -211,7 +211,6 @@ namespace ScanStudio
         Int32Rect colorRect;
         Int32Rect depthRect;
         byte[] colorArray;
-        byte[] depthArray;
 
         private Queue<ulong> colorTimestamps = new Queue<ulong>();
         private Queue<ulong> depthTimestamps = new Queue<ulong>();
@@ -378,14 +377,10 @@ namespace ScanStudio
 
             int stride = colorFrame.Width * 4;
             int length = stride * colorFrame.Height ;
-            if (colorArray == null || colorArray.Length != length)
-            {
-                colorArray = new byte[length];
-            }
-            colorFrame.GetColorBitmap(colorArray);
-            // The queued write gets its own copy of the pixels and the rect of this frame, as the
-            // camera thread refills colorArray with the next frames.
-            byte[] pixels = (byte[])colorArray.Clone();
+            // The queued write gets its own pixels and the rect of this frame, as the camera
+            // thread goes on to the next frames.
+            byte[] pixels = new byte[length];
+            colorFrame.GetColorBitmap(pixels);
             Int32Rect rect = colorRect;
 
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render,
@@ -439,12 +434,8 @@ namespace ScanStudio
 
             int stride = depthFrame.Width * 4;
             int length = stride * depthFrame.Height;
-            if (depthArray == null || depthArray.Length != length)
-            {
-                depthArray = new byte[length];
-            }
-            depthFrame.GetDepthBitmap(depthArray);
-            byte[] pixels = (byte[])depthArray.Clone();
+            byte[] pixels = new byte[length];
+            depthFrame.GetDepthBitmap(pixels);
             Int32Rect rect = depthRect;
 
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render,
